@@ -1,13 +1,13 @@
 using System;
 using System.Net;
 using NLog;
-using RedRat.RedRat3;
-using RedRat.RedRat4;
-using RedRat.RedRat4.StreamIO;
-using RedRat.RedRat4.StreamIO.IP;
-using RedRat.RedRat4.StreamIO.X;
-using RedRat.RedRat4.StreamIO.XPort;
-using RedRat.RedRat4.StreamIO.XS;
+using ObvaRo.ObvaRo3;
+using ObvaRo.ObvaRo4;
+using ObvaRo.ObvaRo4.StreamIO;
+using ObvaRo.ObvaRo4.StreamIO.IP;
+using ObvaRo.ObvaRo4.StreamIO.X;
+using ObvaRo.ObvaRo4.StreamIO.XPort;
+using ObvaRo.ObvaRo4.StreamIO.XS;
 
 namespace ObvaRo.BrimeFen
 {
@@ -29,7 +29,7 @@ namespace ObvaRo.BrimeFen
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
 
         private bool isBlacklisted;
-        private IRedRat3 connectedRedrat;
+        private IObvaRo3 connectedRedrat;
 
         public ConnectionInfo(LocationInfo rrInfo)
             : this(rrInfo, ConnectionCreationMethod.Scan, null)
@@ -46,25 +46,25 @@ namespace ObvaRo.BrimeFen
             RrLocInfo = rrInfo ?? throw new ArgumentNullException("rrInfo");
             CreationMethod = creationMethod;
             CreationParam = creationParam;
-            if (!LocationInfo.IsRedRat4(rrInfo.RRType) && !LocationInfo.IsRedRatX(rrInfo.RRType)) return;
-            var instance1 = rrInfo as RedRat4XPortLocationInfo;
+            if (!LocationInfo.IsObvaRo4(rrInfo.RRType) && !LocationInfo.IsObvaRoX(rrInfo.RRType)) return;
+            var instance1 = rrInfo as ObvaRo4XPortLocationInfo;
             if (instance1 != null)
             {
-                IpAddress = ((RedRat4IpLocationInfo)instance1).IPAddress;
+                IpAddress = ((ObvaRo4IpLocationInfo)instance1).IPAddress;
             }
             else
             {
-                var instance2 = rrInfo as RedRat4XSLocationInfo;
+                var instance2 = rrInfo as ObvaRo4XSLocationInfo;
                 if (instance2 != null)
                 {
-                    IpAddress = ((RedRat4IpLocationInfo)instance2).IPAddress;
+                    IpAddress = ((ObvaRo4IpLocationInfo)instance2).IPAddress;
                 }
                 else
                 {
-                    var redRatXipLocationInfo = RrLocInfo as RedRatXIpLocationInfo;
+                    var redRatXipLocationInfo = RrLocInfo as ObvaRoXIpLocationInfo;
                     // The null-conditional leaves the IP address null when the location is a
                     // RedRatX type but not an IP location.
-                    IpAddress = ((RedRat4IpLocationInfo)redRatXipLocationInfo)?.IPAddress;
+                    IpAddress = ((ObvaRo4IpLocationInfo)redRatXipLocationInfo)?.IPAddress;
                 }
             }
         }
@@ -81,7 +81,7 @@ namespace ObvaRo.BrimeFen
         /// A blacklisted entry always throws, even when a connection is already cached, so
         /// blacklisting takes effect on the very next call.
         /// </summary>
-        public IRedRat3 GetRedRat()
+        public IObvaRo3 GetRedRat()
         {
             if (isBlacklisted) throw new GetRedRatFailedException(GetRedRatFailedException.ReasonEnum.Blacklisted);
             if (connectedRedrat == null)
@@ -93,14 +93,14 @@ namespace ObvaRo.BrimeFen
                 {
                     if (connectedRedrat != null)
                         return connectedRedrat;
-                    IRedRat3 redRat = RrLocInfo.GetRedRat() as IRedRat3 ?? (IRedRat3)RedRatX.GetInstance(RrLocInfo);
-                    if (LocationInfo.IsRedRat4(RrLocInfo.RRType) || LocationInfo.IsRedRatX(RrLocInfo.RRType))
+                    IObvaRo3 redRat = RrLocInfo.GetObvaRo() as IObvaRo3 ?? (IObvaRo3)ObvaRoX.GetInstance(RrLocInfo);
+                    if (LocationInfo.IsObvaRo4(RrLocInfo.RRType) || LocationInfo.IsObvaRoX(RrLocInfo.RRType))
                     {
                         // Only RedRat4 or RedRatX devices that are not yet connected get connected
                         // here; other devices are cached exactly as returned.
-                        if (redRat is IRedRat4 instance && !instance.IsConnected())
+                        if (redRat is IObvaRo4 instance && !instance.IsConnected())
                         {
-                            var redRat4StreamIoImpl = instance as RedRat4StreamIOImpl;
+                            var redRat4StreamIoImpl = instance as ObvaRo4StreamIOImpl;
                             // The handler is attached before Connect so the CONNECTED state change
                             // raised during connecting is logged.
                             if (redRat4StreamIoImpl != null)
@@ -133,19 +133,19 @@ namespace ObvaRo.BrimeFen
         /// </summary>
         private void Rr4SioConnStateChanged(object sender, EventArgs e)
         {
-            if (!(e is ConnStateChangedEventArgs changedEventArgs) || !(sender is RedRat4StreamIOImpl redRat4StreamIoImpl)) return;
+            if (!(e is ConnStateChangedEventArgs changedEventArgs) || !(sender is ObvaRo4StreamIOImpl redRat4StreamIoImpl)) return;
             string connectionName;
             IPAddress ip;
             switch (redRat4StreamIoImpl.LocationInformation)
             {
-                case RedRat4XPortLocationInfo info1:
-                    ip = ((RedRat4IpLocationInfo)info1).IPAddress;
+                case ObvaRo4XPortLocationInfo info1:
+                    ip = ((ObvaRo4IpLocationInfo)info1).IPAddress;
                     break;
-                case RedRat4XSLocationInfo info2:
-                    ip = ((RedRat4IpLocationInfo)info2).IPAddress;
+                case ObvaRo4XSLocationInfo info2:
+                    ip = ((ObvaRo4IpLocationInfo)info2).IPAddress;
                     break;
                 default:
-                    ip = ((RedRat4IpLocationInfo)(redRat4StreamIoImpl.LocationInformation as RedRatXIpLocationInfo))?.IPAddress;
+                    ip = ((ObvaRo4IpLocationInfo)(redRat4StreamIoImpl.LocationInformation as ObvaRoXIpLocationInfo))?.IPAddress;
                     break;
             }
             connectionName = ip != null ? string.Format("'{0}' at IP {1}", redRat4StreamIoImpl.LocationInformation.Name, ip) : "'" + redRat4StreamIoImpl.LocationInformation.Name + "'";
@@ -188,9 +188,9 @@ namespace ObvaRo.BrimeFen
         /// </summary>
         public void Disconnect()
         {
-            if (RrLocInfo == null || !LocationInfo.IsRedRat4(RrLocInfo.RRType) && !LocationInfo.IsRedRatX(RrLocInfo.RRType))
+            if (RrLocInfo == null || !LocationInfo.IsObvaRo4(RrLocInfo.RRType) && !LocationInfo.IsObvaRoX(RrLocInfo.RRType))
                 return;
-            var redRat4 = RrLocInfo.GetRedRat() as IRedRat4 ?? (IRedRat4)RedRatX.GetInstance(RrLocInfo);
+            var redRat4 = RrLocInfo.GetObvaRo() as IObvaRo4 ?? (IObvaRo4)ObvaRoX.GetInstance(RrLocInfo);
             if (redRat4 == null)
                 return;
             if (redRat4.IsConnected())
@@ -199,7 +199,7 @@ namespace ObvaRo.BrimeFen
 
         public void Dispose()
         {
-            ((IDisposable)RrLocInfo?.GetRedRat())?.Dispose();
+            ((IDisposable)RrLocInfo?.GetObvaRo())?.Dispose();
         }
 
         public override string ToString()
@@ -209,25 +209,25 @@ namespace ObvaRo.BrimeFen
             var str = string.Empty;
             if (isBlacklisted)
                 str = " (blacklisted)";
-            else if (LocationInfo.IsRedRat4(RrLocInfo.RRType) || LocationInfo.IsRedRatX(RrLocInfo.RRType))
+            else if (LocationInfo.IsObvaRo4(RrLocInfo.RRType) || LocationInfo.IsObvaRoX(RrLocInfo.RRType))
             {
-                var redRat4 = RrLocInfo.GetRedRat() as IRedRat4 ?? (IRedRat4)RedRatX.GetInstance(RrLocInfo);
+                var redRat4 = RrLocInfo.GetObvaRo() as IObvaRo4 ?? (IObvaRo4)ObvaRoX.GetInstance(RrLocInfo);
                 if (redRat4 != null && redRat4.IsConnected())
                     str = " (connected)";
             }
-            if (LocationInfo.IsRedRat4(RrLocInfo.RRType) || LocationInfo.IsRedRatX(RrLocInfo.RRType))
+            if (LocationInfo.IsObvaRo4(RrLocInfo.RRType) || LocationInfo.IsObvaRoX(RrLocInfo.RRType))
             {
                 switch (RrLocInfo)
                 {
-                    case RedRat4XPortLocationInfo _:
-                        var instance1 = (RedRat4XPortLocationInfo)RrLocInfo;
-                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((RedRat4IpLocationInfo)instance1).MACAddress), ((RedRat4IpLocationInfo)instance1).IPAddress, str);
-                    case RedRat4XSLocationInfo _:
-                        var instance2 = (RedRat4XSLocationInfo)RrLocInfo;
-                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((RedRat4IpLocationInfo)instance2).MACAddress), ((RedRat4IpLocationInfo)instance2).IPAddress, str);
-                    case RedRatXIpLocationInfo _:
-                        var redRatXipLocationInfo = (RedRatXIpLocationInfo)RrLocInfo;
-                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((RedRat4IpLocationInfo)redRatXipLocationInfo).MACAddress), ((RedRat4IpLocationInfo)redRatXipLocationInfo).IPAddress, str);
+                    case ObvaRo4XPortLocationInfo _:
+                        var instance1 = (ObvaRo4XPortLocationInfo)RrLocInfo;
+                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((ObvaRo4IpLocationInfo)instance1).MACAddress), ((ObvaRo4IpLocationInfo)instance1).IPAddress, str);
+                    case ObvaRo4XSLocationInfo _:
+                        var instance2 = (ObvaRo4XSLocationInfo)RrLocInfo;
+                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((ObvaRo4IpLocationInfo)instance2).MACAddress), ((ObvaRo4IpLocationInfo)instance2).IPAddress, str);
+                    case ObvaRoXIpLocationInfo _:
+                        var redRatXipLocationInfo = (ObvaRoXIpLocationInfo)RrLocInfo;
+                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((ObvaRo4IpLocationInfo)redRatXipLocationInfo).MACAddress), ((ObvaRo4IpLocationInfo)redRatXipLocationInfo).IPAddress, str);
                 }
             }
             return string.Format("{0}{1}", RrLocInfo, str);

@@ -72,9 +72,9 @@ namespace ObvaRo.BrimeFen
         public ObvaRo3.IObvaRo3 GetObvaRoByCommand(Command command)
         {
             var di = FindConnectionInfoByCommand(command);
-            if (di == null) throw new GetObvaRoFailedException(GetObvaRoFailedException.ReasonEnum.NoSuchDevice);
+            if (di == null) throw new GetRedRatFailedException(GetRedRatFailedException.ReasonEnum.NoSuchDevice);
 
-            return di.GetObvaRo();
+            return di.GetRedRat();
         }
 
         public void AddObvaRoByCommand(Command command, bool irnetboxOnly)
@@ -139,7 +139,7 @@ namespace ObvaRo.BrimeFen
 
             // Called only for its side effect of opening the connection; the returned device is
             // not needed.
-            di.GetObvaRo();
+            di.GetRedRat();
 
         }
 

@@ -7,12 +7,12 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using NLog;
-using RedRat.IR;
-using RedRat.RedRat3;
-using RedRat.RedRat4;
-using RedRat.RedRat4.StreamIO.XPort;
-using RedRat.Util;
-using RedRatHub.Connection;
+using ObvaRo.IR;
+using ObvaRo.ObvaRo3;
+using ObvaRo.ObvaRo4;
+using ObvaRo.ObvaRo4.StreamIO.XPort;
+using ObvaRo.Util;
+using ObvaRo.ObvaRoHub.Connection;
 
 namespace ObvaRo.BrimeFen
 {
@@ -267,7 +267,7 @@ namespace ObvaRo.BrimeFen
 			}
 
 			// Add the RedRat
-			this.connectionManager.AddRedRatByCommand(command, irnetboxOnly);
+			this.connectionManager.AddObvaRoByCommand(command, irnetboxOnly);
 
 			return this.ListAllRedRats(irnetboxOnly);
 		}
@@ -280,7 +280,7 @@ namespace ObvaRo.BrimeFen
 			}
 
 			// Remove the RedRat
-			this.connectionManager.RemoveRedRatByCommand(command, irnetboxOnly);
+			this.connectionManager.RemoveObvaRoByCommand(command, irnetboxOnly);
 
 			return this.ListAllRedRats(irnetboxOnly);
 		}
@@ -296,7 +296,7 @@ namespace ObvaRo.BrimeFen
 			// Go get the hardware
 			try
 			{
-				this.connectionManager.ConnectRedRatByCommand(command, irnetboxOnly);
+				this.connectionManager.ConnectObvaRoByCommand(command, irnetboxOnly);
 			}
 			catch (GetRedRatFailedException ex)
 			{
@@ -315,7 +315,7 @@ namespace ObvaRo.BrimeFen
 			}
 
 			// Go get the hardware
-			this.connectionManager.DisconnectRedRatByCommand(command, irnetboxOnly);
+			this.connectionManager.DisconnectObvaRoByCommand(command, irnetboxOnly);
 
 			return this.okMessage;
 		}
@@ -330,9 +330,9 @@ namespace ObvaRo.BrimeFen
 
 			// Whitelist the redrat
 			var devtype = irnetboxOnly ? "irNetBox" : "RedRat device";
-			if (!this.connectionManager.WhitelistRedRatByCommand(command, irnetboxOnly))
+			if (!this.connectionManager.WhitelistObvaRoByCommand(command, irnetboxOnly))
 			{
-				return RaiseError("Failed to find " + devtype + " with " + command.RedRatId);
+				return RaiseError("Failed to find " + devtype + " with " + command.ObvaRoId);
 			}
 
 			return this.ListAllRedRats(irnetboxOnly);
@@ -348,9 +348,9 @@ namespace ObvaRo.BrimeFen
 
 			// Find the redrat
 			var devtype = irnetboxOnly ? "irNetBox" : "RedRat device";
-			if (!this.connectionManager.BlacklistRedRatByCommand(command, irnetboxOnly))
+			if (!this.connectionManager.BlacklistObvaRoByCommand(command, irnetboxOnly))
 			{
-				return RaiseError("Failed to find " + devtype + " with " + command.RedRatId);
+				return RaiseError("Failed to find " + devtype + " with " + command.ObvaRoId);
 			}
 
 			return this.ListAllRedRats(false);
@@ -386,9 +386,9 @@ namespace ObvaRo.BrimeFen
 
 		private static string GetDeviceIdentifier(ConnectionInfo device)
 		{
-			if (LocationInfo.IsRedRat4(device.RrLocInfo.RRType) 
+			if (LocationInfo.IsObvaRo4(device.RrLocInfo.RRType) 
 				|| 
-				(LocationInfo.IsRedRatX(device.RrLocInfo.RRType) && LocationInfo.IsIP(device.RrLocInfo.RRType)))
+				(LocationInfo.IsObvaRoX(device.RrLocInfo.RRType) && LocationInfo.IsIP(device.RrLocInfo.RRType)))
 			{
 				return string.Format("ip=\"{0}\"", device.IpAddress);
 			}
@@ -453,7 +453,7 @@ namespace ObvaRo.BrimeFen
 
 			if (irnetboxOnly)
 			{
-				rrList = rrList.Where(r => LocationInfo.IsRedRat4(r.RrLocInfo.RRType)).ToList();
+				rrList = rrList.Where(r => LocationInfo.IsObvaRo4(r.RrLocInfo.RRType)).ToList();
 			}
 
 			var returnMsg = ReturnMessage.BeginMultilineMessage();
@@ -482,11 +482,11 @@ namespace ObvaRo.BrimeFen
 					if (LocationInfo.IsMKIII(type))
 					{
 						// Super simple!
-						var setup = new NodeSetup(connInfo.RrLocInfo as RedRat4XPortLocationInfo);
+						var setup = new NodeSetup(connInfo.RrLocInfo as ObvaRo4XPortLocationInfo);
 						setup.GetSetupData();
 						setup.ResetNode();
 					}
-					else if (LocationInfo.IsMKIV(type) || LocationInfo.IsRedRatX_IP(type))
+					else if (LocationInfo.IsMKIV(type) || LocationInfo.IsObvaRoX_IP(type))
 					{
 						// Just a case of resetting the UDP
 						this.connectionManager.ResetUdpByCommand(command);
@@ -497,10 +497,10 @@ namespace ObvaRo.BrimeFen
                         return new ReturnMessage(string.Format("Unable to reset network interface for this type of hardware: {0}", type));
 					}
 
-					logger.Trace("Waiting {0}s for network interface at {1} to restart...", 8, command.RedRatId);
+					logger.Trace("Waiting {0}s for network interface at {1} to restart...", 8, command.ObvaRoId);
 					// Add delay to allow the card to restart
 					Task.Delay(8000)
-						.ContinueWith(_ => connectionManager.GetRedRatByCommand(command))
+						.ContinueWith(_ => connectionManager.GetObvaRoByCommand(command))
 						.ContinueWith(_ => command.ProcessReturn(okMessage, command.SocketAsyncEventArgs));
 					// Return null because we don't have a return message yet
 					return null; 
@@ -512,21 +512,21 @@ namespace ObvaRo.BrimeFen
 				}
 
 				// Get a reference to the hardware
-				var rr = this.connectionManager.GetRedRatByCommand(command);
+				var rr = this.connectionManager.GetObvaRoByCommand(command);
 
 				switch (hardwareQuery)
 				{
 					case "firmware version":
-						return new ReturnMessage(((IRedRat)rr).FirmwareVersion);
+						return new ReturnMessage(((IObvaRo)rr).FirmwareVersion);
 
 					case "reset":
-						var resettable = rr as IRedRat4_III;
+						var resettable = rr as IObvaRo4_III;
 						if (resettable == null)
 						{
-							return new ReturnMessage("Unable to reset this type of hardware: " + ((IRedRat)rr).DeviceInformation.ProductName);
+							return new ReturnMessage("Unable to reset this type of hardware: " + ((IObvaRo)rr).DeviceInformation.ProductName);
 						}
 						resettable.ResetDevice(false);
-						this.connectionManager.DisconnectRedRatByCommand(command, false);
+						this.connectionManager.DisconnectObvaRoByCommand(command, false);
 						return this.okMessage;
 				}
 
@@ -544,14 +544,14 @@ namespace ObvaRo.BrimeFen
 			try
 			{
 				// Handle all connections
-				var rr = this.connectionManager.GetRedRatByCommand(command);
-				var type = ((IRedRat)rr).LocationInformation.RRType;
+				var rr = this.connectionManager.GetObvaRoByCommand(command);
+				var type = ((IObvaRo)rr).LocationInformation.RRType;
 
 				IRPacket signal;
 				if (!String.IsNullOrEmpty(command.Data))
 				{
 					// Are we sending raw data?
-					signal = RedRat4XPort.DataBlockToModulatedSignal(command.Data, command.MaxLengths ?? 16);
+					signal = ObvaRo4XPort.DataBlockToModulatedSignal(command.Data, command.MaxLengths ?? 16);
 				}
 				else
 				{
@@ -579,7 +579,7 @@ namespace ObvaRo.BrimeFen
 				}
 
 				// Output the signal differently depending on the type
-				if (LocationInfo.IsRedRat4(type))
+				if (LocationInfo.IsObvaRo4(type))
 				{
 					// We need an output
 					if (command.Outputs == null || command.Outputs.Length == 0)
@@ -589,15 +589,15 @@ namespace ObvaRo.BrimeFen
 
 					// Output the signal, asynchronously if we're able
 					return (LocationInfo.IsMKIII(type) || LocationInfo.IsMKIV(type))
-						? OutputSignalAsync(rr as IRedRat4_III, command, signal)
-						: OutputSignalSync(rr as IRedRat4, command, signal);
+						? OutputSignalAsync(rr as IObvaRo4_III, command, signal)
+						: OutputSignalSync(rr as IObvaRo4, command, signal);
 				}
-				else if (LocationInfo.IsRedRat3(type) || LocationInfo.IsRedRatX(type))
+				else if (LocationInfo.IsObvaRo3(type) || LocationInfo.IsObvaRoX(type))
 				{
 					// Output the signal, asynchronously if we're able
-					if (LocationInfo.IsRedRatX(type) && command.Outputs != null && command.Outputs.Length > 0)
+					if (LocationInfo.IsObvaRoX(type) && command.Outputs != null && command.Outputs.Length > 0)
 					{
-						return OutputSignalAsync(rr as IRedRat4_III, command, signal);
+						return OutputSignalAsync(rr as IObvaRo4_III, command, signal);
 					}
 					else
 					{
@@ -619,7 +619,7 @@ namespace ObvaRo.BrimeFen
 			}
 		}
 
-		private ReturnMessage OutputSignalSync(IRedRat4 rr4, Command command, IRPacket signal)
+		private ReturnMessage OutputSignalSync(IObvaRo4 rr4, Command command, IRPacket signal)
 		{
 			// Synchronise transmission in case of simultaneous commands
 			rr4.LockRR4();
@@ -640,7 +640,7 @@ namespace ObvaRo.BrimeFen
 			return this.okMessage;
 		}
 
-		private ReturnMessage OutputSignalAsync(IRedRat4_III rr4, Command command, IRPacket signal)
+		private ReturnMessage OutputSignalAsync(IObvaRo4_III rr4, Command command, IRPacket signal)
 		{
 			// Synchronise outputting by using a CommandQueue for each RedRat
 			var outputPorts = new OutputList();
@@ -667,13 +667,13 @@ namespace ObvaRo.BrimeFen
 			switch (gex.Reason)
 			{
 				case GetRedRatFailedException.ReasonEnum.NoSuchDevice:
-					return RaiseError("Failed to find RedRat with " + command.RedRatId);
+					return RaiseError("Failed to find RedRat with " + command.ObvaRoId);
 
 				case GetRedRatFailedException.ReasonEnum.ConnectionFailed:
 					// Just do some checking on socketexception
 					if (((gex.InnerException as SocketException)?.ErrorCode == 10061))
 					{
-						return RaiseError("Connection refused by RedRat " + command.RedRatId + ". Is another app using it?");
+						return RaiseError("Connection refused by RedRat " + command.ObvaRoId + ". Is another app using it?");
 					}
 					else
 					{
@@ -686,12 +686,12 @@ namespace ObvaRo.BrimeFen
 								inner = inner.InnerException;
 								logger.Error(inner);
 							}
-                            return RaiseError("Failed to connect to RedRat with ID = " + command.RedRatId);
+                            return RaiseError("Failed to connect to RedRat with ID = " + command.ObvaRoId);
 						}
 					}
 
 				case GetRedRatFailedException.ReasonEnum.Blacklisted:
-                    return RaiseError("Cannot connect to RedRat with " + command.RedRatId + " because it has been blacklisted");
+                    return RaiseError("Cannot connect to RedRat with " + command.ObvaRoId + " because it has been blacklisted");
 
 				default:
 					return RaiseError("Unable to find the RedRat device.");

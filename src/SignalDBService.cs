@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RedRat.IR;
-using RedRat.AVDeviceMngmt;
+using ObvaRo.IR;
+using ObvaRo.AVDeviceMngmt;
 using NLog;
-using RedRat.Util;
+using ObvaRo.Util;
 
 namespace ObvaRo.BrimeFen
 {

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using NLog;
-using RedRat.AVDeviceMngmt;
-using RedRat.Util;
+using ObvaRo.AVDeviceMngmt;
+using ObvaRo.Util;
 
 namespace ObvaRo.BrimeFen
 {
