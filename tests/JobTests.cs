@@ -91,6 +91,7 @@ namespace ObvaRo.BrimeFen.Tests
             Assert.Contains("at 127.0.0.2 (connected)", hub.Send(ListRedRats));
             Assert.Equal("OK", hub.Send("hubquery=\"disconnect redrat\" ip=\"127.0.0.2\""));
             Assert.DoesNotContain("(connected)", hub.Send(ListRedRats));
+            Assert.Equal("OK", hub.Send("name=\"box2\" dataset=\"TV\" signal=\"Power\" output=\"1\""));
             Assert.Equal("No irNetBox found with name = usb1.", hub.Send("hubquery=\"connect irnetbox\" name=\"usb1\""));
             Assert.Equal("No ObvaRo found with name = tv9. Should it be added first?", hub.Send("hubquery=\"connect redrat\" name=\"tv9\""));
         }
