@@ -107,12 +107,12 @@ namespace ObvaRo.Util
     {
         /// <summary>
         /// A plain text signal file: the dataset takes the file's name, and each line holds a signal
-        /// name, then whitespace and its hex data block.
+        /// name, then whitespace and its hex data block; lines starting with # are comments.
         /// </summary>
         public static AVDevice LoadirNetBoxFormatFile(string filePath)
         {
             var device = new AVDevice { Name = Path.GetFileNameWithoutExtension(filePath) };
-            foreach (var line in File.ReadAllLines(filePath).Select(l => l.Trim()).Where(l => l.Length > 0))
+            foreach (var line in File.ReadAllLines(filePath).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
             {
                 var cut = line.LastIndexOfAny(new[] { ' ', '\t' });
                 if (cut < 0)
