@@ -48,7 +48,8 @@ namespace ObvaRo.BrimeFen
       this.propertySetters.Add( nameof(Command.HardwareQuery),
                                                                 ( cmd, value ) => cmd.HardwareQuery = value );
       this.propertySetters.Add( nameof( Command.File ), ( cmd, value ) => cmd.File = value );
-      this.propertySetters.Add( "startRepeat", (cmd, value) => cmd.StartRepeat=true );
+      this.propertySetters.Add( "startRepeat", (cmd, value) => cmd.StartRepeat=bool.Parse( value ) );
+      this.propertySetters.Add( "stopRepeat", (cmd, value) => cmd.StopRepeat=bool.Parse( value ) );
     }
 
     public OutputPort[] ParseOutputs( string outputStr )
@@ -85,11 +86,15 @@ namespace ObvaRo.BrimeFen
     {
       // We look for termination character (char 10) for each message.
       // This is similar to a parsing routine, except that we simply look for the terminating character. 
-      foreach ( var b in data )
+      // Bytes after it are kept for the next message.
+      for ( var i = 0; i < data.Length; i++ )
       {
-        if ( b == 10 )
+        if ( data[i] == 10 )
+        {
+          userToken.PendingData = data.Skip( i + 1 ).ToArray();
           return true;
-        userToken.InMessage.Add( b );
+        }
+        userToken.InMessage.Add( data[i] );
       }
       return false;
     }

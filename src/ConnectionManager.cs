@@ -48,7 +48,7 @@ namespace ObvaRo.BrimeFen
                 foreach (var kvp in devices.Where(d => !newResults.Contains(d.Key)).ToList())
                 {
                     ConnectionInfo di;
-                    devices.TryRemove(kvp.Key, out di);
+                    if (devices.TryRemove(kvp.Key, out di)) di.Disconnect();
                 }
                 //now add only those that aren't currently present
                 foreach (var li in newResults.Where(r => !devices.ContainsKey(r)).ToList())

@@ -236,6 +236,11 @@ namespace ObvaRo.BrimeFen
 					{
 						return RaiseError("Missing file parameter");
 					}
+					// The file is kept inside the hub's working folder.
+					if (!Path.GetFullPath(command.File).StartsWith(Path.TrimEndingDirectorySeparator(Environment.CurrentDirectory) + Path.DirectorySeparatorChar))
+					{
+						return RaiseError("Failed to write config to " + command.File + ". The file must be inside " + Environment.CurrentDirectory);
+					}
 					try
 					{
 						File.WriteAllLines(command.File, GenerateConfig());
@@ -353,7 +358,7 @@ namespace ObvaRo.BrimeFen
 				return RaiseError("Failed to find " + devtype + " with " + command.ObvaRoId);
 			}
 
-			return this.ListAllRedRats(false);
+			return this.ListAllRedRats(irnetboxOnly);
 		}
 
 		private IEnumerable<string> GenerateConfig()
@@ -501,7 +506,7 @@ namespace ObvaRo.BrimeFen
 					// Add delay to allow the card to restart
 					Task.Delay(8000)
 						.ContinueWith(_ => connectionManager.GetObvaRoByCommand(command))
-						.ContinueWith(_ => command.ProcessReturn(okMessage, command.SocketAsyncEventArgs));
+						.ContinueWith(t => command.ProcessReturn(t.Exception?.InnerException is GetRedRatFailedException ex ? RaiseError(command, ex) : okMessage, command.SocketAsyncEventArgs));
 					// Return null because we don't have a return message yet
 					return null; 
 				}
@@ -623,18 +628,22 @@ namespace ObvaRo.BrimeFen
 		{
 			// Synchronise transmission in case of simultaneous commands
 			rr4.LockRR4();
+			try
+			{
+				// Configure the outputs
+				rr4.SetAllIROutputsEnabled(false);
 
-			// Configure the outputs
-			rr4.SetAllIROutputsEnabled(false);
+				var outputPorts = new OutputList();
+				outputPorts.AddRange(command.Outputs);
+				rr4.EnabledIROutputs = outputPorts;
 
-			var outputPorts = new OutputList();
-			outputPorts.AddRange(command.Outputs);
-			rr4.EnabledIROutputs = outputPorts;
-
-			rr4.OutputModulatedSignal(signal);
-
-			// Clean up by releasing this RedRat
-			rr4.ReleaseRR4();
+				rr4.OutputModulatedSignal(signal);
+			}
+			finally
+			{
+				// Clean up by releasing this RedRat
+				rr4.ReleaseRR4();
+			}
 
 			// Success!
 			return this.okMessage;

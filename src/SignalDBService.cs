@@ -33,7 +33,7 @@ namespace ObvaRo.BrimeFen
             {
                 var newDb = loader.LoadFile(filename);
 
-                if (clearCurrentData)
+                if (clearCurrentData || this.signalDb == null)
                 {
                     if (newDb != null)
                     {
@@ -84,6 +84,7 @@ namespace ObvaRo.BrimeFen
 
         public IList<string> GetSignalNamesInDevice(string deviceName)
         {
+            if (!this.HaveSignalData) { return null; }
             lock (this.signalDbLock)
             {
                 var device = this.GetDeviceCaseNameInvariant(deviceName);

@@ -7,8 +7,8 @@ namespace ObvaRo.ObvaRoHub.Connection
 {
     /// <summary>
     /// A TCP server on SocketAsyncEventArgs: each client's bytes go to ProcessData until it reports
-    /// a whole message, which goes to ProcessMessage; SetupSend sends the reply and then goes back
-    /// to receiving.
+    /// a whole message, which goes to ProcessMessage; SetupSend sends the reply and then goes on
+    /// with the bytes received after the message, or back to receiving.
     /// </summary>
     public abstract class SocketConnection
     {
@@ -134,6 +134,8 @@ namespace ObvaRo.ObvaRoHub.Connection
             userToken.BytesSent += e.BytesTransferred;
             if (userToken.BytesSent < userToken.OutMessage.Length)
                 SetupSend(e);
+            else if (ProcessData(userToken.PendingData, userToken))
+                ProcessMessage(e);
             else
                 StartReceive(e);
         }

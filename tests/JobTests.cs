@@ -160,14 +160,18 @@ namespace ObvaRo.BrimeFen.Tests
         [Fact]
         public async Task Config_SaveAndLoadFromFileUrlAndStart()
         {
-            var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "hub.cfg");
+            var file = Path.GetFullPath("hub.cfg");
             using (var hub = new Hub())
             {
+                var outside = Path.Combine(Directory.CreateTempSubdirectory().FullName, "hub.cfg");
+                Assert.StartsWith("Failed to write config to " + outside, hub.Send($"hubquery=\"save config\" file=\"{outside}\""));
+                Assert.False(File.Exists(outside));
+
                 hub.Send("hubquery=\"forget redrats\"");
                 hub.Send("hubquery=\"add irnetbox\" ip=\"127.0.0.4\"");
                 hub.Send("hubquery=\"add redrat\" name=\"usb1\"");
                 hub.Send("hubquery=\"blacklist redrat\" name=\"usb1\"");
-                Assert.Equal("OK", hub.Send($"hubquery=\"save config\" file=\"{file}\""));
+                Assert.Equal("OK", hub.Send("hubquery=\"save config\" file=\"hub.cfg\""));
 
                 hub.Send("hubquery=\"forget redrats\"");
                 Assert.Equal("OK", hub.Send($"hubquery=\"load config\" file=\"{file}\""));

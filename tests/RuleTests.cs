@@ -33,7 +33,7 @@ namespace ObvaRo.BrimeFen.Tests
         }
 
         [Fact]
-        public void SignalLoader_KeepsTheFirstDatasetAtStartAndReplacesSignalsOnMerge()
+        public void SignalLoader_KeepsTheFirstDatasetAtStartAndReplacesSignalsOnMergeAndMergesIntoNoData()
         {
             var first = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Amp.txt");
             var second = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Amp.txt");
@@ -48,6 +48,11 @@ namespace ObvaRo.BrimeFen.Tests
             service.LoadSignalsFromFile(second, false);
             Assert.Equal(new[] { "Power", "Loud" }, service.GetSignalNamesInDevice("Amp"));
             Assert.Equal(40000, ((ModulatedSignal)service.GetSignal("Amp", "power")).ModulationFreq);
+
+            var empty = new SignalDbService();
+            Assert.Null(empty.GetSignalNamesInDevice("Amp"));
+            empty.LoadSignalsFromFile(second, false);
+            Assert.Equal(new[] { "Power", "Loud" }, empty.GetSignalNamesInDevice("Amp"));
         }
 
         [Fact]
