@@ -47,24 +47,24 @@ namespace ObvaRo.BrimeFen
             CreationMethod = creationMethod;
             CreationParam = creationParam;
             if (!LocationInfo.IsObvaRo4(rrInfo.RRType) && !LocationInfo.IsObvaRoX(rrInfo.RRType)) return;
-            var instance1 = rrInfo as ObvaRo4XPortLocationInfo;
-            if (instance1 != null)
+            var xPortLocationInfo = rrInfo as ObvaRo4XPortLocationInfo;
+            if (xPortLocationInfo != null)
             {
-                IpAddress = ((ObvaRo4IpLocationInfo)instance1).IPAddress;
+                IpAddress = xPortLocationInfo.IPAddress;
             }
             else
             {
-                var instance2 = rrInfo as ObvaRo4XSLocationInfo;
-                if (instance2 != null)
+                var xsLocationInfo = rrInfo as ObvaRo4XSLocationInfo;
+                if (xsLocationInfo != null)
                 {
-                    IpAddress = ((ObvaRo4IpLocationInfo)instance2).IPAddress;
+                    IpAddress = xsLocationInfo.IPAddress;
                 }
                 else
                 {
                     var redRatXipLocationInfo = RrLocInfo as ObvaRoXIpLocationInfo;
                     // The null-conditional leaves the IP address null when the location is a
                     // RedRatX type but not an IP location.
-                    IpAddress = ((ObvaRo4IpLocationInfo)redRatXipLocationInfo)?.IPAddress;
+                    IpAddress = redRatXipLocationInfo?.IPAddress;
                 }
             }
         }
@@ -93,21 +93,21 @@ namespace ObvaRo.BrimeFen
                 {
                     if (connectedRedrat != null)
                         return connectedRedrat;
-                    IObvaRo3 redRat = RrLocInfo.GetObvaRo() as IObvaRo3 ?? (IObvaRo3)ObvaRoX.GetInstance(RrLocInfo);
+                    IObvaRo3 redRat = RrLocInfo.GetObvaRo() as IObvaRo3 ?? ObvaRoX.GetInstance(RrLocInfo);
                     if (LocationInfo.IsObvaRo4(RrLocInfo.RRType) || LocationInfo.IsObvaRoX(RrLocInfo.RRType))
                     {
                         // Only RedRat4 or RedRatX devices that are not yet connected get connected
                         // here; other devices are cached exactly as returned.
-                        if (redRat is IObvaRo4 instance && !instance.IsConnected())
+                        if (redRat is IObvaRo4 redRat4 && !redRat4.IsConnected())
                         {
-                            var redRat4StreamIoImpl = instance as ObvaRo4StreamIOImpl;
+                            var redRat4StreamIoImpl = redRat4 as ObvaRo4StreamIOImpl;
                             // The handler is attached before Connect so the CONNECTED state change
                             // raised during connecting is logged.
                             if (redRat4StreamIoImpl != null)
                                 redRat4StreamIoImpl.ConnStateChanged += Rr4SioConnStateChanged;
                             try
                             {
-                                instance.Connect();
+                                redRat4.Connect();
                             }
                             catch (Exception ex)
                             {
@@ -134,21 +134,20 @@ namespace ObvaRo.BrimeFen
         private void Rr4SioConnStateChanged(object sender, EventArgs e)
         {
             if (!(e is ConnStateChangedEventArgs changedEventArgs) || !(sender is ObvaRo4StreamIOImpl redRat4StreamIoImpl)) return;
-            string connectionName;
             IPAddress ip;
             switch (redRat4StreamIoImpl.LocationInformation)
             {
-                case ObvaRo4XPortLocationInfo info1:
-                    ip = ((ObvaRo4IpLocationInfo)info1).IPAddress;
+                case ObvaRo4XPortLocationInfo xPortLocationInfo:
+                    ip = xPortLocationInfo.IPAddress;
                     break;
-                case ObvaRo4XSLocationInfo info2:
-                    ip = ((ObvaRo4IpLocationInfo)info2).IPAddress;
+                case ObvaRo4XSLocationInfo xsLocationInfo:
+                    ip = xsLocationInfo.IPAddress;
                     break;
                 default:
-                    ip = ((ObvaRo4IpLocationInfo)(redRat4StreamIoImpl.LocationInformation as ObvaRoXIpLocationInfo))?.IPAddress;
+                    ip = (redRat4StreamIoImpl.LocationInformation as ObvaRoXIpLocationInfo)?.IPAddress;
                     break;
             }
-            connectionName = ip != null ? string.Format("'{0}' at IP {1}", redRat4StreamIoImpl.LocationInformation.Name, ip) : "'" + redRat4StreamIoImpl.LocationInformation.Name + "'";
+            var connectionName = ip != null ? string.Format("'{0}' at IP {1}", redRat4StreamIoImpl.LocationInformation.Name, ip) : "'" + redRat4StreamIoImpl.LocationInformation.Name + "'";
             switch (changedEventArgs.ConnectionState)
             {
                 case ConnectionStatus.CONNECTED:
@@ -190,7 +189,7 @@ namespace ObvaRo.BrimeFen
         {
             if (RrLocInfo == null || !LocationInfo.IsObvaRo4(RrLocInfo.RRType) && !LocationInfo.IsObvaRoX(RrLocInfo.RRType))
                 return;
-            var redRat4 = RrLocInfo.GetObvaRo() as IObvaRo4 ?? (IObvaRo4)ObvaRoX.GetInstance(RrLocInfo);
+            var redRat4 = RrLocInfo.GetObvaRo() as IObvaRo4 ?? ObvaRoX.GetInstance(RrLocInfo);
             if (redRat4 == null)
                 return;
             if (redRat4.IsConnected())
@@ -211,7 +210,7 @@ namespace ObvaRo.BrimeFen
                 str = " (blacklisted)";
             else if (LocationInfo.IsObvaRo4(RrLocInfo.RRType) || LocationInfo.IsObvaRoX(RrLocInfo.RRType))
             {
-                var redRat4 = RrLocInfo.GetObvaRo() as IObvaRo4 ?? (IObvaRo4)ObvaRoX.GetInstance(RrLocInfo);
+                var redRat4 = RrLocInfo.GetObvaRo() as IObvaRo4 ?? ObvaRoX.GetInstance(RrLocInfo);
                 if (redRat4 != null && redRat4.IsConnected())
                     str = " (connected)";
             }
@@ -219,15 +218,12 @@ namespace ObvaRo.BrimeFen
             {
                 switch (RrLocInfo)
                 {
-                    case ObvaRo4XPortLocationInfo _:
-                        var instance1 = (ObvaRo4XPortLocationInfo)RrLocInfo;
-                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((ObvaRo4IpLocationInfo)instance1).MACAddress), ((ObvaRo4IpLocationInfo)instance1).IPAddress, str);
-                    case ObvaRo4XSLocationInfo _:
-                        var instance2 = (ObvaRo4XSLocationInfo)RrLocInfo;
-                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((ObvaRo4IpLocationInfo)instance2).MACAddress), ((ObvaRo4IpLocationInfo)instance2).IPAddress, str);
-                    case ObvaRoXIpLocationInfo _:
-                        var redRatXipLocationInfo = (ObvaRoXIpLocationInfo)RrLocInfo;
-                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(((ObvaRo4IpLocationInfo)redRatXipLocationInfo).MACAddress), ((ObvaRo4IpLocationInfo)redRatXipLocationInfo).IPAddress, str);
+                    case ObvaRo4XPortLocationInfo xPortLocationInfo:
+                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(xPortLocationInfo.MACAddress), xPortLocationInfo.IPAddress, str);
+                    case ObvaRo4XSLocationInfo xsLocationInfo:
+                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(xsLocationInfo.MACAddress), xsLocationInfo.IPAddress, str);
+                    case ObvaRoXIpLocationInfo redRatXipLocationInfo:
+                        return string.Format("{0} ({1}) at {2}{3}", RrLocInfo, IpUtils.MacAddrBytesToStr(redRatXipLocationInfo.MACAddress), redRatXipLocationInfo.IPAddress, str);
                 }
             }
             return string.Format("{0}{1}", RrLocInfo, str);
