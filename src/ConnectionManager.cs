@@ -69,7 +69,7 @@ namespace ObvaRo.BrimeFen
         public IEnumerable<ConnectionInfo> GetScannedDevices() => devices.Select(d => d.Value).Where(d => d.CreationMethod == ConnectionInfo.ConnectionCreationMethod.Scan);
         public IEnumerable<ConnectionInfo> GetManuallyAddedDevices() => devices.Select(d => d.Value).Where(d => d.CreationMethod != ConnectionInfo.ConnectionCreationMethod.Scan);
 
-        public ObvaRo3.IObvaRo3 GetObvaRoByCommand(Command command)
+        public IObvaRo3 GetObvaRoByCommand(Command command)
         {
             var di = FindConnectionInfoByCommand(command);
             if (di == null) throw new GetRedRatFailedException(GetRedRatFailedException.ReasonEnum.NoSuchDevice);
@@ -127,8 +127,8 @@ namespace ObvaRo.BrimeFen
             // Disconnect first so the connection is closed before its entry is dropped; an
             // irNetBox-only mismatch throws here and leaves the entry in place.
             DisconnectObvaRoByCommand(command, irnetboxOnly);
-            ConnectionInfo connectiomInfo;
-            if (devices.TryRemove(cmdLocInfo, out connectiomInfo)) logger.Debug($"{connectiomInfo} removed.");
+            ConnectionInfo connectionInfo;
+            if (devices.TryRemove(cmdLocInfo, out connectionInfo)) logger.Debug($"{connectionInfo} removed.");
         }
 
         public void ConnectObvaRoByCommand(Command command, bool irnetboxOnly)
@@ -145,11 +145,11 @@ namespace ObvaRo.BrimeFen
 
         public void DisconnectObvaRoByCommand(Command command, bool irnetboxOnly)
         {
-            var cmdLocInfo = FindConnectionInfoByCommand(command);
-            if (cmdLocInfo == null) throw new Exception("No ObvaRo found with " + command.ObvaRoId + ".");
-            if (irnetboxOnly && !LocationInfo.IsObvaRo4(cmdLocInfo.RrLocInfo.RRType)) throw new Exception("No irNetBox found with " + command.ObvaRoId + ".");
+            var connectionInfo = FindConnectionInfoByCommand(command);
+            if (connectionInfo == null) throw new Exception("No ObvaRo found with " + command.ObvaRoId + ".");
+            if (irnetboxOnly && !LocationInfo.IsObvaRo4(connectionInfo.RrLocInfo.RRType)) throw new Exception("No irNetBox found with " + command.ObvaRoId + ".");
             
-            cmdLocInfo.Disconnect();
+            connectionInfo.Disconnect();
         }
 
         private void DisposeObvaRoByCommand(Command command)
@@ -171,10 +171,10 @@ namespace ObvaRo.BrimeFen
         public bool BlacklistObvaRoByCommand(Command command, bool irnetboxOnly) => SetObvaRoBlacklisted(command, true, irnetboxOnly);
         private bool SetObvaRoBlacklisted(Command command, bool isBlacklisted, bool irnetboxOnly)
         {
-            var cinf = FindConnectionInfoByCommand(command);
-            if (cinf == null) return false;
-            if (irnetboxOnly && !LocationInfo.IsObvaRo4(cinf.RrLocInfo.RRType)) return false;
-            cinf.IsBlacklisted = isBlacklisted;
+            var connectionInfo = FindConnectionInfoByCommand(command);
+            if (connectionInfo == null) return false;
+            if (irnetboxOnly && !LocationInfo.IsObvaRo4(connectionInfo.RrLocInfo.RRType)) return false;
+            connectionInfo.IsBlacklisted = isBlacklisted;
             return true;
         }
 
