@@ -223,13 +223,13 @@ namespace ObvaRo.BrimeFen
 					var signals = SignalService.GetSignalNamesInDevice(command.DatasetName);
 					if (signals == null) { return RaiseError("Failed to find dataset " + command.DatasetName); }
 
-					var retMsg2 = ReturnMessage.BeginMultilineMessage();
+					var signalsMsg = ReturnMessage.BeginMultilineMessage();
 					foreach (var signalName in signals)
 					{
-						retMsg2.AddLine(signalName);
+						signalsMsg.AddLine(signalName);
 					}
-					retMsg2.EndMultilineMessage();
-					return retMsg2;
+					signalsMsg.EndMultilineMessage();
+					return signalsMsg;
 
 				case "save config":
 					if (String.IsNullOrEmpty(command.File))
@@ -522,13 +522,13 @@ namespace ObvaRo.BrimeFen
 				switch (hardwareQuery)
 				{
 					case "firmware version":
-						return new ReturnMessage(((IObvaRo)rr).FirmwareVersion);
+						return new ReturnMessage(rr.FirmwareVersion);
 
 					case "reset":
 						var resettable = rr as IObvaRo4_III;
 						if (resettable == null)
 						{
-							return new ReturnMessage("Unable to reset this type of hardware: " + ((IObvaRo)rr).DeviceInformation.ProductName);
+							return new ReturnMessage("Unable to reset this type of hardware: " + rr.DeviceInformation.ProductName);
 						}
 						resettable.ResetDevice(false);
 						this.connectionManager.DisconnectObvaRoByCommand(command, false);
@@ -550,7 +550,7 @@ namespace ObvaRo.BrimeFen
 			{
 				// Handle all connections
 				var rr = this.connectionManager.GetObvaRoByCommand(command);
-				var type = ((IObvaRo)rr).LocationInformation.RRType;
+				var type = rr.LocationInformation.RRType;
 
 				IRPacket signal;
 				if (!String.IsNullOrEmpty(command.Data))
@@ -689,7 +689,7 @@ namespace ObvaRo.BrimeFen
 						lock (this)
 						{
 							logger.Error(gex);
-							var inner = (Exception)gex;
+							Exception inner = gex;
 							while (inner.InnerException != null)
 							{
 								inner = inner.InnerException;
