@@ -34,7 +34,7 @@ namespace ObvaRo.BrimeFen
         }
 
         /// <summary>
-        /// Opens, reads and closes a remote file using <code>Webclient</code>.
+        /// Opens, reads and closes a remote file using <code>WebClient</code>.
         /// </summary>
         /// <param name="uri">URI of the remote file</param>
         /// <returns>a sequence of strings each being a line of the file</returns>

@@ -8,7 +8,7 @@ namespace ObvaRo.BrimeFen
 		private readonly string message;
 		private readonly StringBuilder multilineMessage;
 		private readonly bool isMultiline;
-		private bool isMultilineterminated;
+		private bool isMultilineTerminated;
 
 		public ReturnMessage(string message)
 		{
@@ -27,7 +27,7 @@ namespace ObvaRo.BrimeFen
 			{
 				if (isMultiline)
 				{
-					if (!this.isMultilineterminated)
+					if (!this.isMultilineTerminated)
 					{
 						throw new Exception("Multi-line message has not yet been terminated.");
 					}
@@ -62,7 +62,7 @@ namespace ObvaRo.BrimeFen
 				throw new Exception("Need to have a multi-line message to add a new message.");
 			}
 
-			if (msg.isMultiline && !msg.isMultilineterminated)
+			if (msg.isMultiline && !msg.isMultilineTerminated)
 			{
 				msg.EndMultilineMessage();
 			}
@@ -71,10 +71,10 @@ namespace ObvaRo.BrimeFen
 
 		public ReturnMessage EndMultilineMessage()
 		{
-			if (!isMultilineterminated)
+			if (!isMultilineTerminated)
 			{
 				this.multilineMessage.Append("}\n");
-				this.isMultilineterminated = true;
+				this.isMultilineTerminated = true;
 			}
 			return this;
 		}
@@ -87,11 +87,11 @@ namespace ObvaRo.BrimeFen
 			}
 			// We need to indent to help make the return message more readable
 			var indented = new StringBuilder("\n");
-			var openCurlyBraces = new[] { '{', '}' };
+			var curlyBraces = new[] { '{', '}' };
 
 			foreach (var line in this.Message.Split('\n'))
 			{
-				var indent = line.IndexOfAny(openCurlyBraces) == 0
+				var indent = line.IndexOfAny(curlyBraces) == 0
 					? "  "
 					: "    ";
 
